@@ -352,7 +352,11 @@ namespace Aliens.Tests
 
 			// a hit while shielded does nothing, else the ufo crashes
 			object shot = ((object[])get("bullet")).Last();
-			set(shot, "x", 155f); set(shot, "y", 22f); set(shot, "xv", 0f); set(shot, "yv", 0f); set(shot, "in_use", true);
+			Action fire = () =>
+			{
+				set(shot, "x", 155f); set(shot, "y", 22f); set(shot, "xv", 0f); set(shot, "yv", 0f); set(shot, "in_use", true);
+			};
+			fire();
 			set(ufo, "godmode", 1000);
 			tick();
 			Assert.Equal(0, get("crashcount"));
@@ -369,7 +373,7 @@ namespace Aliens.Tests
 			set(ufo, "lives", 1);
 			set(ufo, "godmode", 0);
 			place(150, 20);
-			set(shot, "x", 155f); set(shot, "y", 22f); set(shot, "xv", 0f); set(shot, "yv", 0f); set(shot, "in_use", true);
+			fire();
 			Assert.True(until(() => get("totalquit") > 0, 300));
 			Assert.Equal(2, get("level"));
 			tick(5);
