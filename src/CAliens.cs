@@ -443,7 +443,7 @@ namespace Aliens2005
 			{
 				// The bitmap's pixels are copied out into target; target must hold at least 64000
 				// bytes.
-				bmpData = tausta.LockBits(new Rectangle(0,0,tausta.Width,tausta.Height),ImageLockMode.WriteOnly,tausta.PixelFormat);
+				bmpData = tausta.LockBits(new Rectangle(0,0,tausta.Width,tausta.Height),ImageLockMode.ReadOnly,tausta.PixelFormat);
 				byte* pIn = (byte *) bmpData.Scan0.ToPointer();
 				for (int i=0; i<64000; i++)
 					target[i] = pIn[i];
@@ -639,8 +639,8 @@ namespace Aliens2005
 
 				if (dx+x<0)
 				{
-					dx = 0;
 					width = width-Math.Abs(dx+x);
+					dx = -x;
 				}
 
 				if (dx+x+width>319)
@@ -758,7 +758,7 @@ namespace Aliens2005
 					crash();
 
 				if(iSoundSystemOK == true)
-					iSND.m_AsetaKuuntelijanPaikka((ufo.x)*320, (ufo.y)*200, 0);
+					iSND.m_AsetaKuuntelijanPaikka((ufo.x)*100, (ufo.y)*100, 0);
 			}
 		}
 
@@ -1016,10 +1016,11 @@ namespace Aliens2005
 			{
 				turret[j].in_use = true;
 
-				// Rerolls until no other turret in 0..max shares its x. Positions are multiples of
-				// 10 from 10 to 300.
-				while (comp(j, max))
-					turret[j].x = ((int)(random.NextDouble()*30))*10+10;				
+				// Rolls, then rerolls until no other turret in 0..max shares its x. Positions are
+				// multiples of 10 from 10 to 300.
+				do
+					turret[j].x = ((int)(random.NextDouble()*30))*10+10;
+				while (comp(j, max));
 
 				// Sits the 6-pixel-tall turret on the ground at its centre column.
 				turret[j].y = (int)get_y((int)turret[j].x+5)-5;
@@ -1361,7 +1362,7 @@ namespace Aliens2005
 					flame[i].y = flame[i].y+1;
 					flame[i].cnt = flame[i].cnt+1;
 
-					if (flame[i].cnt>maxflamep)
+					if (flame[i].cnt>maxflamep || flame[i].y>199)
 						flame[i].in_use = false;
 
 					if (flame[i].in_use)
@@ -1462,10 +1463,11 @@ namespace Aliens2005
 		// Create new level
 		public void FormatLevel()
 		{
-			// The count is capped at maxturrets, but level+1 turrets are placed; see chkturrets.
+			// level+1 turrets are placed (see chkturrets), so the count is capped one below the
+			// 30 x positions.
 			turrets = level;
-			if (turrets>maxturrets)
-				turrets = maxturrets;
+			if (turrets>=maxturrets)
+				turrets = maxturrets-1;
 
 			// Order matters: terrain, fill and turrets are drawn onto a clean copy of back. The
 			// result is then snapshotted into back2, so collisions see the turrets. ResetUfo comes

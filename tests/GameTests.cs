@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Aliens2005;
 using Xunit;
@@ -178,6 +179,7 @@ namespace Aliens.Tests
 			foreach (object t in turrets)
 			{
 				int x = (int)get(t, "x") + 5, y = (int)get(t, "y");
+				Assert.InRange((float)get(t, "x"), 10, 300);
 				Assert.Equal(28, back2[(y+3)*320+x]);
 				Assert.InRange(back2[(y+6)*320+x], 11, 119);
 			}
@@ -225,6 +227,11 @@ namespace Aliens.Tests
 			Assert.True(until(() => get(ufo, "lives") == lives - 1, 300));
 			Assert.Equal(150f, get(ufo, "x"));
 			Assert.Equal(0f, get(ufo, "y"));
+
+			// exhaust from a ufo low in a valley goes out at the bottom of the screen
+			object f = ((object[])get("flame"))[0];
+			set(f, "x", 150f); set(f, "y", 199f); set(f, "cnt", 0); set(f, "in_use", true);
+			Assert.True(until(() => !get(f, "in_use"), 100));
 		}
 
 		[Fact]
@@ -384,6 +391,13 @@ namespace Aliens.Tests
 			Assert.Equal(1, get("level"));
 			Assert.Equal(5, get(ufo, "lives"));
 			Assert.Equal(2, live("turret").Count);
+
+			// deep levels place all their turrets, each in a column of its own
+			set(form, "level", 30);
+			Assert.True(Task.Run(() => call("FormatLevel")).Wait(60000));
+			List<object> deep = live("turret");
+			Assert.Equal(30, deep.Count);
+			Assert.Equal(30, deep.Select(t => (float)get(t, "x")).Distinct().Count());
 		}
 
 		[Fact]
