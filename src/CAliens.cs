@@ -963,7 +963,7 @@ namespace Aliens2005
 		{
 			for (a=0; a<=maxbombs; a++)
 				if(bomb[a].in_use)
-					pixeli((int)bomb[a].x, (int)bomb[a].y, maxexplos);
+					pixeli((int)bomb[a].x, (int)bomb[a].y, 15);
 		}
 
 		// Clear bombs from temp screen buffer
@@ -1138,7 +1138,7 @@ namespace Aliens2005
 		{
 			for (int i = 0; i <= maxbullets; i++)
 				if (bullet[i].in_use)
-					pixeli((int)bullet[i].x, (int)bullet[i].y, maxexplos);
+					pixeli((int)bullet[i].x, (int)bullet[i].y, 15);
 		}
 
 		// Erase bullets
@@ -1667,8 +1667,7 @@ namespace Aliens2005
 			if (levelentry > 0)
 			{
 				e.Graphics.DrawImage(tausta, 0, 0, base.ClientSize.Width, base.ClientSize.Height);
-				// maxturrets is used here only as a 30-pixel text offset.
-				e.Graphics.DrawString("LEVEL " + level.ToString(), new Font("Arial", 10), new SolidBrush(Color.White), base.Width/2-maxturrets, base.Height/2-20);
+				e.Graphics.DrawString("LEVEL " + level.ToString(), new Font("Arial", 10), new SolidBrush(Color.White), base.Width/2-30, base.Height/2-20);
 			}
 
 			else
@@ -1856,9 +1855,7 @@ namespace Aliens2005
 			if (menu.Text == "&800x600")
 			{
 				base.Width = 800;
-				// The height reuses tuuri (600). Changing the capsule odds would also change this
-				// window size.
-				base.Height = tuuri + TopMenuHeight;
+				base.Height = 600 + TopMenuHeight;
 			}
 
 			if (menu.Text == "&1024x768")
@@ -2088,9 +2085,7 @@ namespace Aliens2005
 
 			// create timer which controls game (flow)rate
 			Clock = new System.Windows.Forms.Timer();
-			// The interval reuses maxexplos, so the timer ticks every 15 ms. Changing maxexplos
-			// also changes the game speed.
-			Clock.Interval = maxexplos; // ~ (1000/64)
+			Clock.Interval = 15; // ~ (1000/64)
 			// The Tick handler is attached after Start. Nothing runs in between, because ticks
 			// arrive through the message loop.
 			Clock.Start();
