@@ -118,7 +118,7 @@ namespace Aliens2005
 
 			public ufof() : base()
 			{
-				lives = 5;
+				lives = laiffit;
 				bombspd = 45;
 
 				base.X = 0;
@@ -1307,16 +1307,16 @@ namespace Aliens2005
 	
 					clearspr((int)capsel[i].x,(int)capsel[i].y);
 
-					if (capsel[i].style==0)
+					if (capsel[i].style==life)
 					{
 						ufo.lives++;
 						drawlives();
 					}
 	
-					if (capsel[i].style==1)
+					if (capsel[i].style==shield)
 						ufo.godmode = 1000;
 							
-					if (capsel[i].style==2)
+					if (capsel[i].style==rapid)
 						ufo.bombspd = 10;									
 				}
 			}
