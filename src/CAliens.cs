@@ -340,16 +340,7 @@ namespace Aliens2005
 
 			// set our custom colors to the palette
 			for( int i = 0; i < 0x100; i++ )
-			{
-				// get reference
-				Color	clr = mainpalette.Entries[i]; 
-
-				// set value
-				clr = Color.FromArgb(tmp2[(i*3)]*4, tmp2[(i*3)+1]*4,tmp2[(i*3)+2]*4);
-
-				// copy back to array
-				mainpalette.Entries[i] = clr;
-			}
+				mainpalette.Entries[i] = Color.FromArgb(tmp2[(i*3)]*4, tmp2[(i*3)+1]*4,tmp2[(i*3)+2]*4);
 
 			// The palette must be assigned back as a whole; editing the entries of the returned
 			// copy alone does not change the bitmap.
@@ -577,7 +568,7 @@ namespace Aliens2005
 				{
 					orig_y = (int)y;
 
-					y = (z*(float)Math.Sin((double)(i/10f)));
+					y = (z*(float)Math.Sin(i/10f));
 
 					if (isNega == true)
 						y = -y;
@@ -912,10 +903,8 @@ namespace Aliens2005
 					if (turrets<0)
 						nextlevelcnt = 1;
 
-					{
-						for (int j=0; j<=5; j++)
-							newexplo((int)(turret[i].x+((random.NextDouble()*15)-7)),(int)(turret[i].y+((random.NextDouble()*15)-7)));
-					}
+					for (int j=0; j<=5; j++)
+						newexplo((int)(turret[i].x+((random.NextDouble()*15)-7)),(int)(turret[i].y+((random.NextDouble()*15)-7)));
 
 					if(iSoundsOn)
 						iSND.m_SoitaAanilahde(iTurretExplodeSource);
@@ -1023,7 +1012,7 @@ namespace Aliens2005
 				while (comp(j, max));
 
 				// Sits the 6-pixel-tall turret on the ground at its centre column.
-				turret[j].y = (int)get_y((int)turret[j].x+5)-5;
+				turret[j].y = get_y((int)turret[j].x+5)-5;
 
 				if(iSoundSystemOK == true)
 					iSND.m_AsetaAanilahteenPaikka(iTurretSource[j], turret[j].x*100, turret[j].y*100, 0);
@@ -1160,7 +1149,7 @@ namespace Aliens2005
 
 			// Float division by zero gives infinity here, so straight above or below yields ±90°.
 			// The +180 below and the one in turret_fire together aim the shot at the ufo.
-			float ret = (float)(Math.Atan((double)(dy/dx))*360/2/Math.PI);
+			float ret = (float)(Math.Atan(dy/dx)*360/2/Math.PI);
 
 			if (ufo.x+2>turret[num].x)
 				ret = ret+180;
