@@ -305,7 +305,7 @@ namespace Aliens2005
 		private void loadspr()
 		{	
 			byte[] tmp	= new byte[10];
-			byte[] tmp2	= new byte[256*3];
+			byte[] pal	= new byte[256*3];
 
 			
 			// The file layout is a 10-byte header, a 768-byte palette of RGB triples, then raw
@@ -314,7 +314,7 @@ namespace Aliens2005
 			BinaryReader sprreader = new BinaryReader(new FileStream("sprite.sci",FileMode.Open,FileAccess.Read));
 
 			tmp		= sprreader.ReadBytes(tmp.Length);
-			tmp2	= sprreader.ReadBytes(tmp2.Length);
+			pal		= sprreader.ReadBytes(pal.Length);
 
 			// Main sprite array
 			spr		= sprreader.ReadBytes(spr.Length);
@@ -325,7 +325,7 @@ namespace Aliens2005
 			BinaryReader backreader = new BinaryReader(new FileStream("night.sci",FileMode.Open,FileAccess.Read));
 
 			tmp		= backreader.ReadBytes(tmp.Length);		
-			tmp2	= backreader.ReadBytes(tmp2.Length);	
+			pal		= backreader.ReadBytes(pal.Length);	
 
 			// Background picture
 			back		= backreader.ReadBytes(back.Length);
@@ -340,7 +340,7 @@ namespace Aliens2005
 
 			// set our custom colors to the palette
 			for( int i = 0; i < 0x100; i++ )
-				mainpalette.Entries[i] = Color.FromArgb(tmp2[(i*3)]*4, tmp2[(i*3)+1]*4,tmp2[(i*3)+2]*4);
+				mainpalette.Entries[i] = Color.FromArgb(pal[(i*3)]*4, pal[(i*3)+1]*4,pal[(i*3)+2]*4);
 
 			// The palette must be assigned back as a whole; editing the entries of the returned
 			// copy alone does not change the bitmap.
